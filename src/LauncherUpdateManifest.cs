@@ -1,0 +1,16 @@
+namespace FairyTailAwakened.Launcher
+{
+    using System;
+    using System.Net.Http;
+    using System.Security.Cryptography;
+    using System.Web.Script.Serialization;
+
+    public sealed class LauncherUpdateManifest
+    {
+        public string Version { get; set; }
+        public string InstallerUrl { get; set; }
+        public string Sha256 { get; set; }
+        public bool Mandatory { get; set; }
+        public string Notes { get; set; }
+    }
+}
