@@ -3,7 +3,7 @@
 donation APIs and the launcher update files that the launcher talks to, on 127.0.0.1.
 POST /stub/pay?orderId=... stands for the payment provider's notice: nothing else marks an order
 paid. Each request is logged with its cache headers."""
-import argparse, hashlib, html, json, math, os, secrets, sys
+import argparse, hashlib, html, json, math, os, secrets
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
