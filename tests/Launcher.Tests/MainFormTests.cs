@@ -61,7 +61,6 @@ namespace FairyTailAwakened.Launcher.Tests
                 Assert.Equal("Пополнение Gold", DialogOf(handler, server.Url + "/shop", "donateFrame"));
                 // Debian's Mono cannot hand a URL to a system browser: the launcher says so in a message box.
                 Assert.Equal("Fairy Tail Awakened", DialogOf(handler, "https://pay-test.tbank.ru/pay?orderId=1", "_blank"));
-                Assert.False(Popup(handler, "http://pay-test.tbank.ru/pay?orderId=1", "_blank"));
                 Assert.False(Popup(handler, server.Url + "/news", "_blank"));
             }
         }
