@@ -11,6 +11,10 @@ SESSIONS = {"demo-session": {"username": "demo", "user_id": "1001", "gold": 0}}
 GAME_SERVER, GAME_PORT = "127.0.0.1", 5555
 ORDERS = {}
 
+
+def last_values(text):
+    return {k: v[-1] for k, v in parse_qs(text).items()}
+
 START = """<html><head><title>Fairy Tail Awakened</title></head><body>
 <a href="/game.html?token=demo-session">Играть (demo)</a>
 <a href="fta://donate" target="_blank">Пополнить Gold</a>
@@ -40,11 +44,11 @@ class Portal(BaseHTTPRequestHandler):
 
     def form(self):
         length = int(self.headers.get("Content-Length") or 0)
-        return {k: v[-1] for k, v in parse_qs(self.rfile.read(length).decode("utf-8")).items()}
+        return last_values(self.rfile.read(length).decode("utf-8"))
 
     def do_GET(self):
         url = urlsplit(self.path)
-        query = {k: v[-1] for k, v in parse_qs(url.query).items()}
+        query = last_values(url.query)
         if url.path == "/":
             return self.send(200, START, "text/html")
         if url.path == "/game.html":
@@ -88,7 +92,7 @@ class Portal(BaseHTTPRequestHandler):
             return self.send(200, {"orderId": order_id, "paid": False,
                                    "paymentUrl": "https://pay-test.tbank.ru/pay?orderId=" + order_id})
         if url.path == "/stub/pay":
-            order = ORDERS.get(parse_qs(url.query).get("orderId", [""])[-1])
+            order = ORDERS.get(last_values(url.query).get("orderId"))
             if order is None:
                 return self.send(404, {"message": "unknown order"})
             if not order["paid"]:

@@ -16,13 +16,14 @@ namespace CefSharp.WinForms
     public class ChromiumWebBrowser : Control, IWebBrowser
     {
         private static readonly HttpClient Http = new HttpClient();
-        private readonly RequestContext requestContext;
+        private readonly IRequestContextHandler contextHandler;
         private readonly FlowLayoutPanel page = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, Padding = new Padding(12) };
 
         public ChromiumWebBrowser(string address, IRequestContext requestContext = null)
         {
             Address = address;
-            this.requestContext = requestContext as RequestContext;
+            var context = requestContext as RequestContext;
+            contextHandler = context == null ? null : context.Handler;
             Controls.Add(page);
         }
 
@@ -51,15 +52,16 @@ namespace CefSharp.WinForms
                     lines.Insert(0, WebUtility.HtmlDecode(title.Groups[1].Value));
                     foreach (Match tag in Regex.Matches(html, @"<(script|link|embed)\b([^>]*)>", RegexOptions.IgnoreCase))
                     {
-                        var embed = tag.Groups[1].Value.ToLowerInvariant() == "embed";
-                        var src = Resolve(url, Attribute(tag.Groups[2].Value, embed || tag.Groups[1].Value.ToLowerInvariant() == "script" ? "src" : "href"));
+                        var name = tag.Groups[1].Value.ToLowerInvariant();
+                        var embed = name == "embed";
+                        var src = Resolve(url, Attribute(tag.Groups[2].Value, name == "link" ? "href" : "src"));
                         if (src == null) continue;
                         if (embed)
                         {
                             var policy = PluginPolicy.Block;
                             var plugin = new WebPluginInfo { Name = "Shockwave Flash", Description = "Shockwave Flash " + Cef.FlashVersion };
-                            if (requestContext != null && requestContext.Handler != null)
-                                requestContext.Handler.OnBeforePluginLoad(Attribute(tag.Groups[2].Value, "type"), src, true, url, plugin, ref policy);
+                            if (contextHandler != null)
+                                contextHandler.OnBeforePluginLoad(Attribute(tag.Groups[2].Value, "type"), src, true, url, plugin, ref policy);
                             lines.Add(plugin.Name + " " + src + ": " + policy);
                             if (policy != PluginPolicy.Allow) continue;
                         }
@@ -92,10 +94,10 @@ namespace CefSharp.WinForms
         private string Fetch(string url, string initiator, bool isNavigation)
         {
             var request = new Request(url);
-            if (requestContext != null && requestContext.Handler != null)
+            if (contextHandler != null)
             {
                 var disableDefaultHandling = false;
-                var handler = requestContext.Handler.GetResourceRequestHandler(null, null, request, isNavigation, false, initiator, ref disableDefaultHandling);
+                var handler = contextHandler.GetResourceRequestHandler(null, null, request, isNavigation, false, initiator, ref disableDefaultHandling);
                 if (handler != null && handler.OnBeforeResourceLoad(this, null, null, request, null) != CefReturnValue.Continue)
                     throw new OperationCanceledException("Request cancelled: " + url);
             }
