@@ -58,7 +58,7 @@ internal static class Program {
                         LauncherCache.Clear(LauncherPaths.CacheDir);
                         // The marker is written only after a successful clear, so a failed clear
                         // leaves no marker behind.
-                        File.WriteAllText(LauncherCache.Marker, "ui-cache-20261201-v2");
+                        File.WriteAllText(LauncherCache.Marker, LauncherCache.Revision);
                     } catch(Exception ex) {
                         WriteCrashLog(ex);
                         MessageBox.Show("Не удалось полностью очистить кэш: " + ex.Message, "Очистка кэша");
