@@ -1,10 +1,5 @@
 namespace FairyTailAwakened.Launcher
 {
-    using System;
-    using System.Net.Http;
-    using System.Security.Cryptography;
-    using System.Web.Script.Serialization;
-
     public sealed class LauncherUpdateManifest
     {
         public string Version { get; set; }
