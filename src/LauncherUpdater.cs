@@ -116,9 +116,9 @@ namespace FairyTailAwakened.Launcher
                     var remote = ParseVersion(manifest.Version);
                     if (remote <= current)
                     {
-                        Log("AutoUpdate not needed. current=" + (current == null ? null : current.ToString()) + " remote=" + (remote == null ? null : remote.ToString()));
+                        Log("AutoUpdate not needed. current=" + current + " remote=" + remote);
                         if (manual)
-                            MessageBox.Show("Установлена последняя версия лаунчера: " + (current == null ? null : current.ToString()), "Обновление лаунчера");
+                            MessageBox.Show("Установлена последняя версия лаунчера: " + current, "Обновление лаунчера");
                         return false;
                     }
 
